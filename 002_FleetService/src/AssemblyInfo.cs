@@ -16,3 +16,4 @@ using System.Runtime.InteropServices;
 
 [assembly: ComVisible(false)]
 [assembly: AssemblyVersion("5.7.5.2")]
+[assembly: AssemblyFileVersion("5.7.5.2")]

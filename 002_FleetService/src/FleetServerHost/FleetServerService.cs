@@ -153,6 +153,7 @@ namespace FleetServerHost
                 {
                     case "/install":
                         InstallAndStart();
+                        EnsureEventLogConfigured();
                         // Recovery actions can only be set once the service is registered, so this
                         // runs after installation.
                         ConfigureRecoveryActions();
@@ -198,9 +199,10 @@ namespace FleetServerHost
 
                     // Commit the transaction.
                     pi.Install(mySavedState);
-                    // Commit runs only when Install succeeds; on failure the catch rolls back
-                    // using the same saved state.
+                    // Commit and the start run only when Install succeeds; on failure the catch
+                    // rolls back using the same saved state.
                     pi.Commit(mySavedState); ;
+                    StartService();
                 }
                 catch (Exception e)
                 {

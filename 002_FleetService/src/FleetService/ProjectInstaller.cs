@@ -3,6 +3,7 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Collections;
+using StringResources;
 
 namespace FleetService
 {
@@ -12,6 +13,18 @@ namespace FleetService
     private PatchInstaller patchInstaller;
     private ServiceProcessInstaller serviceProcessInstaller;
     private ServiceInstaller serviceInstaller;
+
+    /// <summary>
+    /// PatchInstaller comes first, so a misplaced event source is deleted before the installers
+    /// after it register the service again.
+    /// </summary>
+    public ProjectInstaller()
+    {
+      patchInstaller = new PatchInstaller();
+      serviceProcessInstaller = new ServiceProcessInstaller { Account = ServiceAccount.LocalSystem };
+      serviceInstaller = new ServiceInstaller { ServiceName = StringCatalog.rgAPc97tD(0), StartType = ServiceStartMode.Automatic };
+      Installers.AddRange(new Installer[] { patchInstaller, serviceProcessInstaller, serviceInstaller });
+    }
 
     /// <summary>
     /// Keeps the event-log sources unless the "clean" parameter is true; the action must be set
