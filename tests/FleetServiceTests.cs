@@ -80,8 +80,7 @@ namespace FleetTests
     [Fact]
     public void UninstallStopsTheServiceFirstAndEnds()
     {
-      Run(fleetService, "/uninstall /clean");
-
+      Assert.Empty(Run(fleetService, "/uninstall /clean"));
       Assert.Equal(new[] { "FleetServerService: #300" }, ServiceEntries());
     }
 
