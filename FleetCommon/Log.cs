@@ -35,12 +35,12 @@ namespace FleetCommon
 
     public static void Write(LogLevel level, LogType type, object sender, string text)
     {
-      global::NLog.LogManager.GetLogger(type.ToString()).Log(level == LogLevel.FATAL ? global::NLog.LogLevel.Fatal : global::NLog.LogLevel.Info, Format(sender, text));
+      Logger(type).Log(level == LogLevel.FATAL ? global::NLog.LogLevel.Fatal : global::NLog.LogLevel.Info, Format(sender, text));
     }
 
     public static void Write(Exception x, LogType type, object sender)
     {
-      global::NLog.LogManager.GetLogger(type.ToString()).Error(x, Format(sender, x.Message));
+      Logger(type).Error(x, Format(sender, x.Message));
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ namespace FleetCommon
     /// </summary>
     public static void SuppressError(Exception x, LogType type, object sender)
     {
-      global::NLog.LogManager.GetLogger(type.ToString()).Warn(x, Format(sender, x.Message));
+      Logger(type).Warn(x, Format(sender, x.Message));
     }
 
     public static void ServerWrite(LogLevel level, LogType type, object sender, string text, bool console, bool eventLog)
@@ -65,9 +65,14 @@ namespace FleetCommon
     public static void ServerWrite(Exception x, LogType type, object sender, string text)
     {
       if (NLog)
-        global::NLog.LogManager.GetLogger(type.ToString()).Error(x, Format(sender, text));
+        Logger(type).Error(x, Format(sender, text));
       else
         WriteEventLog(Format(sender, text) + Environment.NewLine + x, EventLogEntryType.Error);
+    }
+
+    private static global::NLog.Logger Logger(LogType type)
+    {
+      return global::NLog.LogManager.GetLogger(type.ToString());
     }
 
     private static void WriteEventLog(string text, EventLogEntryType entryType)
