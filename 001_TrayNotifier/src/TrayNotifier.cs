@@ -63,6 +63,9 @@ namespace TrayNotifier
        ni.Visible = true;
        
        ni.ContextMenuStrip = CreateMenuStrip();
+       // The menu's handle is made here, on the UI thread: without one, InvokeRequired reports
+       // false and ShowTip would change the icon and menu on the main loop's pool thread.
+       var menuHandle = ni.ContextMenuStrip.Handle;
 
        // Must come after the menu is assigned, because the main loop marshals every tip through
        // the menu strip.
@@ -222,6 +225,9 @@ namespace TrayNotifier
     {
       lock (tipLock)
       {
+        // Hiding the icon in CloseApp closes the tip after the timer is disposed.
+        if (closing)
+          return;
         tipTimer.Change(-1, -1);
         tipInProgress = false;
         workEvent.Set();

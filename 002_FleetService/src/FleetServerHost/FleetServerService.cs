@@ -20,6 +20,8 @@ namespace FleetServerHost
     {
         private readonly FleetServerCore.ManagementServer instance;
         private readonly ServerStartupConfiguration ServiceStatus;
+        // Holds the scheduled stop's timer, so it is not collected before it fires.
+        private Timer stopTimer;
 
         [DllImport("advapi32.dll")]
         public static extern IntPtr OpenSCManager(string machineName, string databaseName, int dwAccess);
@@ -27,11 +29,14 @@ namespace FleetServerHost
         [DllImport("advapi32.dll")]
         public static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, int dwDesiredAccess);
 
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool ChangeServiceConfig2(IntPtr hService, int dwInfoLevel, [MarshalAs(UnmanagedType.Struct)] ref FailureActionsConfig lpInfo);
 
         [DllImport("advapi32.dll", EntryPoint = "QueryServiceConfig2W", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool QueryServiceConfig2W(IntPtr hService, uint dwInfoLevel, IntPtr lpBuffer, uint cbBufSize, out uint pcbBytesNeeded);
+
+        [DllImport("advapi32.dll")]
+        public static extern bool CloseServiceHandle(IntPtr hSCObject);
 
         [DllImport("kernel32.dll")]
         public static extern int GetLastError();
@@ -131,7 +136,8 @@ namespace FleetServerHost
         private void ScheduleStop()
         {
             // A one-shot timer: fires once after 1000 ms and never repeats.
-            new Timer(callback: new TimerCallback(StopTimerCallback)).Change(1000, Timeout.Infinite);
+            stopTimer = new Timer(callback: new TimerCallback(StopTimerCallback));
+            stopTimer.Change(1000, Timeout.Infinite);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -536,7 +542,7 @@ namespace FleetServerHost
 
                 // Only access denied (error 5) is raised, and it reaches the log below; other
                 // failures return quietly.
-                if (!iRetCode && GetLastError() == 5)
+                if (!iRetCode && Marshal.GetLastWin32Error() == 5)
                 {
                     throw new Exception(GetResourceString(606));
                 }
@@ -547,6 +553,16 @@ namespace FleetServerHost
             catch (Exception e)
             {
                 Log.ServerWrite(e, LogType.SERVER, typeof(FleetServerService).Name, GetResourceString(696));
+            }
+            finally
+            {
+                // Released on every path, the early returns and a thrown access denial included.
+                if (lpsaActionsPtr != IntPtr.Zero)
+                    Marshal.FreeHGlobal(lpsaActionsPtr);
+                if (hService != IntPtr.Zero)
+                    CloseServiceHandle(hService);
+                if (hSCMAN != IntPtr.Zero)
+                    CloseServiceHandle(hSCMAN);
             }
         }
     }

@@ -8,10 +8,8 @@ namespace FleetService
   {
     public override void Install(IDictionary stateSaver)
     {
-      // Runs nested installers first.
-      base.Install(stateSaver);
       // A source registered under any log other than WalkieFleetClientLogs is deleted, so it can
-      // be registered again under that log.
+      // be registered again under that log by the nested installers, which run after it.
       if (EventLog.SourceExists("diskman.ServiceEventSource") && EventLog.LogNameFromSourceName("diskman.ServiceEventSource", ".") != "WalkieFleetClientLogs")
       {
         EventLog.DeleteEventSource("diskman.ServiceEventSource");
@@ -20,6 +18,7 @@ namespace FleetService
       {
         EventLog.DeleteEventSource("diskman.ExtEventSource");
       }
+      base.Install(stateSaver);
     }
   }
 }
