@@ -417,11 +417,10 @@ namespace FleetServerHost
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ConfigureRecoveryActions()
         {
-            const Int32 hService_ALL_ACCESS = 0x000F01FF;
-            const uint uInfoLevel_FAILURE_ACTIONS = 2;
-            const Int32 hSC_MANAGER_ALL_ACCESS = 0x000F003F;
-            const Int32 sCACTION_RESTART = 1;
-            const Int32 sURVICE_CONFIG_FAILURE_ACTIONS = 0x00000002;
+            const Int32 SERVICE_ALL_ACCESS = 0x000F01FF;
+            const Int32 SC_MANAGER_ALL_ACCESS = 0x000F003F;
+            const Int32 SC_ACTION_RESTART = 1;
+            const Int32 SERVICE_CONFIG_FAILURE_ACTIONS = 0x00000002;
 
             IntPtr hService = IntPtr.Zero;
             IntPtr hSCMAN = IntPtr.Zero;
@@ -429,7 +428,7 @@ namespace FleetServerHost
 
             try
             {
-                hSCMAN = OpenSCManager(null, null, hSC_MANAGER_ALL_ACCESS);
+                hSCMAN = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
                 // A failed open returns a zero handle; the check width follows the process bitness
                 // so the handle is read at its full size.
                 if (!Environment.Is64BitProcess && hSCMAN.ToInt32() <= 0)
@@ -439,7 +438,7 @@ namespace FleetServerHost
 
                 // The service is looked up by the same resource name that StartService and
                 // StopService use, so all three act on one service.
-                hService = OpenService(hSCMAN, GetResourceString(0), hService_ALL_ACCESS);
+                hService = OpenService(hSCMAN, GetResourceString(0), SERVICE_ALL_ACCESS);
 
                 if (!Environment.Is64BitProcess && hService.ToInt32() <= 0)
                 { return; }
@@ -448,22 +447,22 @@ namespace FleetServerHost
 
                 try
                 {
-                    uint bytesNeeded, sizeNeeded, sizeOffset, lpInfo;
+                    uint bytesNeeded, entryIndex, sizeOffset, actionIndex;
                     IntPtr ptr = IntPtr.Zero;
                     FailureActionsBuffer failureActions = new FailureActionsBuffer();
 
                     // First call passes no buffer so the API only reports the size it needs in
                     // bytesNeeded; the second call fills a buffer of exactly that size.
-                    QueryServiceConfig2W(hService, uInfoLevel_FAILURE_ACTIONS, IntPtr.Zero, 0, out bytesNeeded);
+                    QueryServiceConfig2W(hService, SERVICE_CONFIG_FAILURE_ACTIONS, IntPtr.Zero, 0, out bytesNeeded);
                     ptr = Marshal.AllocHGlobal((int)bytesNeeded);
 
-                    QueryServiceConfig2W(hService, uInfoLevel_FAILURE_ACTIONS, ptr, bytesNeeded, out bytesNeeded);
+                    QueryServiceConfig2W(hService, SERVICE_CONFIG_FAILURE_ACTIONS, ptr, bytesNeeded, out bytesNeeded);
                     // The native record holds a pointer to an array of action entries; the loop
                     // below walks that array, not the copied class.
                     Marshal.PtrToStructure(ptr, failureActions);
                     RecoveryActionRecord[] scActions = new RecoveryActionRecord[failureActions.ActionCount];
                     sizeOffset = 0;
-                    for (sizeNeeded = 0, lpInfo = 0; sizeNeeded < failureActions.ActionCount; sizeNeeded++)
+                    for (entryIndex = 0, actionIndex = 0; entryIndex < failureActions.ActionCount; entryIndex++)
                     {
                         RecoveryActionRecord scAction = new RecoveryActionRecord();
                         scAction.ActionType = Marshal.ReadInt32(failureActions.ActionsPointer, (int)sizeOffset);
@@ -474,8 +473,8 @@ namespace FleetServerHost
                         scAction.Delay = (uint)Marshal.ReadInt32(failureActions.ActionsPointer, (int)sizeOffset);
                         sizeOffset += 4;
 
-                        scActions[(int)lpInfo] = scAction;
-                        lpInfo++;
+                        scActions[actionIndex] = scAction;
+                        actionIndex++;
                     }
                     Marshal.FreeHGlobal(ptr);
 
@@ -486,7 +485,7 @@ namespace FleetServerHost
                     {
                         // Any entry that is not a restart after 5000 ms means the settings differ,
                         // and all three actions are written again.
-                        if (existingAction.ActionType != sCACTION_RESTART || existingAction.Delay != 5000)
+                        if (existingAction.ActionType != SC_ACTION_RESTART || existingAction.Delay != 5000)
                         {
                             alreadyConfigured = false;
                             break;
@@ -499,20 +498,20 @@ namespace FleetServerHost
                 {
                 }
 
-                var scActionsHack = new ArrayList
+                var recoverySteps = new ArrayList
                     {
-                        new FleetServerService.RecoveryStep(RecoveryActionKind.Restart, 5000),
-                        new FleetServerService.RecoveryStep(RecoveryActionKind.Restart, 5000),
-                        new FleetServerService.RecoveryStep(RecoveryActionKind.Restart, 5000)
+                        new RecoveryStep(RecoveryActionKind.Restart, 5000),
+                        new RecoveryStep(RecoveryActionKind.Restart, 5000),
+                        new RecoveryStep(RecoveryActionKind.Restart, 5000)
                     };
 
-                Int32 len = scActionsHack.Count;
+                Int32 len = recoverySteps.Count;
                 // Two ints per step (action, delay) give the flat layout the native action array
                 // expects; three steps need six ints and 24 bytes.
                 Int32[] arLayout = new Int32[len * 2];
 
                 Int32 cnt = 0;
-                foreach (FleetServerService.RecoveryStep action in scActionsHack)
+                foreach (RecoveryStep action in recoverySteps)
                 {
                     arLayout[cnt++] = (int)action.Action;
                     arLayout[cnt++] = action.Delay;
@@ -522,27 +521,24 @@ namespace FleetServerHost
                 lpsaActionsPtr = Marshal.AllocHGlobal(len * 8);
                 Marshal.Copy(arLayout, 0, lpsaActionsPtr, len * 2);
 
-                FailureActionsConfig tempSfa = default(FailureActionsConfig);
+                FailureActionsConfig failureActionsConfig = default(FailureActionsConfig);
                 // This count must match the number of entries in the list above, or the service
                 // manager reads past the copied buffer.
-                tempSfa.ActionCount = 3;
+                failureActionsConfig.ActionCount = 3;
                 // A reset period of zero means the failure count is never cleared by time alone.
-                tempSfa.ResetPeriod = 0;
-                tempSfa.Command = null;
-                tempSfa.RebootMessage = null;
-                if (Environment.Is64BitProcess)
-                    tempSfa.ActionsPointer = new IntPtr(lpsaActionsPtr.ToInt64());
-                else
-                    tempSfa.ActionsPointer = new IntPtr(lpsaActionsPtr.ToInt32());
+                failureActionsConfig.ResetPeriod = 0;
+                failureActionsConfig.Command = null;
+                failureActionsConfig.RebootMessage = null;
+                failureActionsConfig.ActionsPointer = lpsaActionsPtr;
 
-                bool iRetCode = ChangeServiceConfig2(
+                bool configChanged = ChangeServiceConfig2(
                     hService,                        //  handle to service
-                    sURVICE_CONFIG_FAILURE_ACTIONS,  //  information level
-                    ref tempSfa);                    //  new data
+                    SERVICE_CONFIG_FAILURE_ACTIONS,  //  information level
+                    ref failureActionsConfig);       //  new data
 
                 // Only access denied (error 5) is raised, and it reaches the log below; other
                 // failures return quietly.
-                if (!iRetCode && Marshal.GetLastWin32Error() == 5)
+                if (!configChanged && Marshal.GetLastWin32Error() == 5)
                 {
                     throw new Exception(GetResourceString(606));
                 }
