@@ -203,11 +203,10 @@ namespace FleetServerHost
                         e.Context = pi.Context;
                     }
 
-                    // Commit the transaction.
                     pi.Install(mySavedState);
                     // Commit and the start run only when Install succeeds; on failure the catch
                     // rolls back using the same saved state.
-                    pi.Commit(mySavedState); ;
+                    pi.Commit(mySavedState);
                     StartService();
                 }
                 catch (Exception e)
