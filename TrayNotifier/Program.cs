@@ -11,7 +11,7 @@ namespace TrayNotifier
   {
     const string NOTIFIEREVENT = "Global\\FendeTraServiceNotifierEvent";
 
-    private static TrayNotifier pi;
+    private static TrayNotifier trayNotifier;
     private static EventWaitHandle notifierEvent;
 
     [STAThread]
@@ -56,8 +56,8 @@ namespace TrayNotifier
 
       try
       {
-        pi = new TrayNotifier(notifierEvent);
-        pi.Display();
+        trayNotifier = new TrayNotifier(notifierEvent);
+        trayNotifier.Display();
 
         // There is no main form. The loop runs until CloseApp calls Application.Exit.
         Application.Run();

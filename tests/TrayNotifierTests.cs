@@ -201,7 +201,7 @@ namespace FleetTests
 
     private static object Notifier
     {
-      get { return typeof(Tray).Assembly.GetType("TrayNotifier.Program").GetField("pi", Private).GetValue(null); }
+      get { return typeof(Tray).Assembly.GetType("TrayNotifier.Program").GetField("trayNotifier", Private).GetValue(null); }
     }
 
     public void Main()
