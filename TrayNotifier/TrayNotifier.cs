@@ -107,10 +107,10 @@ namespace TrayNotifier
       var separatorMenuItem = new ToolStripSeparator();
       menu.Items.Add(separatorMenuItem);
 
-      webMenuItem = new ToolStripMenuItem();
-      webMenuItem.Text = Properties.Resources.MENU_EXIT;
-      webMenuItem.Click += new EventHandler(Exit_Click);
-      menu.Items.Add(webMenuItem);
+      var exitMenuItem = new ToolStripMenuItem();
+      exitMenuItem.Text = Properties.Resources.MENU_EXIT;
+      exitMenuItem.Click += new EventHandler(Exit_Click);
+      menu.Items.Add(exitMenuItem);
 
       return menu;
     }
